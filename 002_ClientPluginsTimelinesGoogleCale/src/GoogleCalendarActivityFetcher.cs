@@ -1,0 +1,42 @@
+using System.Linq;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+public class GoogleCalendarActivityFetcher : IActivityFetcher
+{
+    private readonly ITimelineEntityFactory _timelineEntityFactory;
+    private readonly GoogleCalendarImporter _googleCalendarImporter;
+    private readonly GlobalAppSettings _globalAppSettings;
+
+    public GoogleCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory,
+        GoogleCalendarImporter googleCalendarImporter,
+        GlobalAppSettings globalAppSettings)
+    {
+        _timelineEntityFactory = timelineEntityFactory;
+        _googleCalendarImporter = googleCalendarImporter;
+        _globalAppSettings = globalAppSettings;
+    }
+
+    public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string? query, bool matchAdditionalData)
+    {
+        var dayStartShift = _globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
+        for (var day = endDate; day >= startDate; day--)
+        {
+            foreach (var activity in _googleCalendarImporter
+                         .GetEvents(((GoogleCalendarTimeline)timeline).TimelineKey,
+                             () => _timelineEntityFactory.Create<Group>(timeline),
+                             () => _timelineEntityFactory.Create<Activity>(timeline),
+                             ((GoogleCalendarTimeline)timeline).CalendarsToShow,
+                             day.AsStartDateTime((TimeSpan)dayStartShift),
+                             (day + 1).AsStartDateTime((TimeSpan)dayStartShift)).OrderByDescending(a=>a.EndTime)) yield return activity;
+        }
+    }
+}

@@ -1,0 +1,66 @@
+using System;
+using System.Linq;
+using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Groups;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.DayStartShifting;
+using Oblatix.ManicTime.Shared.Time;
+
+namespace ClientPlugins.Timelines.GoogleCalendar
+{
+    public class GoogleCalendarImporter
+    {
+        private readonly GoogleCalendarService googleCalendarService;
+        private readonly GlobalAppSettings globalAppSettings;
+
+        public GoogleCalendarImporter(GoogleCalendarService googleCalendarService, GlobalAppSettings globalAppSettings)
+        {
+            this.googleCalendarService = googleCalendarService;
+            this.globalAppSettings = globalAppSettings;
+        }
+
+
+        public Activity[] GetEvents(string timelineKey, Func<Group> createGroup, Func<Activity> createActivity, string[] calendarIds,
+          DateTime from, DateTime to)
+        {
+            return googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result.SelectMany(
+                calendarGroup =>
+                {
+                    var group =  createGroup();
+                    DayStartShift dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
+                    group.DisplayName = calendarGroup.Title;
+                    group.Color = calendarGroup.Color;
+                    group.SourceId = calendarGroup.Id;
+                    group.DisplayKey = group.DisplayName;
+                    return calendarGroup.CalendarEvents.Where(calendarEvent => !calendarEvent.IsAllDay
+                            && DateTimeHelper.FromUnshiftedDateTime(calendarEvent.StartTime) > from.AsStartDate((TimeSpan)dayStartShift)
+                            && DateTimeHelper.FromUnshiftedDateTime(calendarEvent.EndTime) < to.AsStartDate((TimeSpan)dayStartShift))
+                    .Select(
+                            calendarEvent =>
+                            {
+                                var activity = createActivity();
+                                activity.SourceId = calendarEvent.Id;
+                                activity.DisplayName = calendarEvent.Summary +
+                                                    (!string.IsNullOrEmpty(calendarEvent.Location) ? $" ({calendarEvent.Location})" : "");
+                                if (!calendarEvent.IsAllDay)
+                                {
+                                    activity.StartTime = from > calendarEvent.StartTime ? from : calendarEvent.StartTime;
+                                    activity.EndTime = to < calendarEvent.EndTime ? to : calendarEvent.EndTime;
+                                }
+                                else
+                                {
+                                    activity.StartTime = from;
+                                    activity.EndTime = to;
+                                    activity.IsActive = true;
+                                }
+                                
+                                activity.Group = group;
+                                activity.AdditionalData = calendarEvent.Description;
+
+                                return activity;
+                            });
+                }).ToArray();
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System.Text.Json;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Shared.Plugins;
+
+namespace ClientPlugins.Timelines.OutlookCalendar;
+
+public class OutlookCalendar
+{
+    public string Name { get; set; }
+    public int Color { get; set; }
+    public string OutlookCalendarId { get; set; }
+}

@@ -1,0 +1,13 @@
+using System.Windows;
+using System.Windows.Controls;
+using Finkit.ManicTime.Client.Main.Views;
+
+namespace ClientPlugins.Timelines.OutlookCalendar.Wizard;
+
+public partial class AddOutlookCalendarSourceTimelineView: ViewControl
+{
+    public AddOutlookCalendarSourceTimelineView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,21 @@
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+namespace Plugins.Socket
+{
+  public class SocketDocumentRetreiver : IDocumentRetreiver
+  {
+    private DocumentSocketServer _socketServer;
+
+    public SocketDocumentRetreiver()
+    {
+      _socketServer = new DocumentSocketServer();
+    }
+
+    public DocumentInfo GetDocument(ApplicationInfo application)
+    {
+      return DocumentSocketServer.GetDocument(
+        application.ProcessName,
+        application.ProcessId);
+    }
+  }
+}
