@@ -8,6 +8,7 @@ using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
 using ClientPlugins.Timelines.ExchangeCalendar.LegacyApi;
+using ClientPlugins.Timelines.ExchangeCalendar.MicrosoftGraphApi.Models;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {

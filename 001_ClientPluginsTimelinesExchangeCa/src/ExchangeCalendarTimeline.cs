@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using Finkit.ManicTime.Plugins.Serialization;
 using Finkit.ManicTime.Plugins.Timelines;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar

@@ -1,6 +1,7 @@
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
-using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 
@@ -15,6 +16,7 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
 
     public void ConfigureServices(IServiceCollection services)
     {
+        services.AddTransient<AddGoogleCalendarTimelineViewModel>();
         services.AddSingleton(new GoogleCalendarService(this.pluginContext.ContentDir));
         services.AddSingleton<GoogleCalendarImporter>();
         services.AddSingleton<GoogleCalendarActivityFetcher>();

@@ -1,7 +1,6 @@
 using System;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Shared.Commands;
 using Google.Apis.Services;
 using Finkit.ManicTime.Plugins;
 using Google.Apis.Auth.OAuth2.Responses;
@@ -9,7 +8,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Finkit.ManicTime.Common;
 using Google.Apis.Calendar.v3.Data;
 using static Google.Apis.Calendar.v3.CalendarListResource.ListRequest;
-using static ClientPlugins.Timelines.GoogleCalendar.Wizard.GoogleSyncHelper;
 using Google.Apis.Calendar.v3;
 
 namespace ClientPlugins.Timelines.GoogleCalendar

@@ -1,3 +1,4 @@
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -7,6 +8,7 @@ public class OutlookCalendarPluginServiceConfigurator: IServiceConfigurator
 {
     public void ConfigureServices(IServiceCollection services)
     {
+        services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
         services.AddSingleton<OutlookCalendarDayViewLoader>();
         services.AddSingleton<OutlookCalendarActivityFetcher>();
     }

@@ -1,16 +1,15 @@
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {
-    using Oblatix.ManicTime.Client.Main.Views;
-    using Oblatix.ManicTime.Client.Views;
-    using Oblatix.ManicTime.Common;
-    using Oblatix.ManicTime.Common.Core;
-    using Oblatix.ManicTime.Common.Localization;
-    using Oblatix.ManicTime.Common.Servers.Repositories;
-    using Oblatix.ManicTime.Plugins;
-    using Oblatix.ManicTime.Shared;
-    using Oblatix.ManicTime.Shared.AppSettings;
-    using Oblatix.ManicTime.Shared.Helpers;
-    using Oblatix.ManicTime.Shared.Logging;
+    using Finkit.ManicTime.Client.Main.Views;
+    using Finkit.ManicTime.Client.Views;
+    using Finkit.ManicTime.Common;
+    using Finkit.ManicTime.Common.Core;
+    using Finkit.ManicTime.Common.Localization;
+    using Finkit.ManicTime.Plugins;
+    using Finkit.ManicTime.Shared;
+    using Finkit.ManicTime.Shared.AppSettings;
+    using Finkit.ManicTime.Shared.Helpers;
+    using Finkit.ManicTime.Shared.Logging;
     using System;
     using System.Threading.Tasks;
 
@@ -21,7 +20,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private readonly Office365Authentication authentication;
         private readonly Office365Credentials credentials;
         private readonly Office365CalendarService calendarService;
-        private readonly IPE ipe;
         private readonly GlobalAppSettings globalAppSettings;
 
         private bool isEditMode;
@@ -38,7 +36,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             Office365Credentials credentials,
             Office365Authentication authentication,
             Office365CalendarService office365CalenderService,
-            IPE iIpe,
             GlobalAppSettings globalAppSettings)
         {
             this.timelineFactory = timelineFactory;
@@ -46,7 +43,6 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             this.credentials = credentials;
             this.authentication = authentication;
             this.calendarService = office365CalenderService;
-            this.ipe = iIpe;
             this.globalAppSettings = globalAppSettings;
 
             Name = Translation.Current["NewExchangeCalendarTimeline"];

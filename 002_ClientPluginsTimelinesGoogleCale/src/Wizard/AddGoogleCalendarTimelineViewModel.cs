@@ -3,13 +3,13 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
@@ -191,8 +191,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 if (_credentialsResult == null)
                     return false;
-                timeline = (GoogleCalendarTimeline)_timelineFactory.Create(GoogleCalendarTimelinePluginDescription.PluginId, GoogleCalendarTimelinePluginDescription.PluginId);
-                timeline.SourceTypeName = GoogleCalendarTimelinePluginDescription.PluginId;
+                timeline = (GoogleCalendarTimeline)_timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, GoogleCalendarPlugin.TimelineTypeName);
+                timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 timeline.TimelineKey = _googleUniqueId;
                 timeline.SourceAddress = "";
             }

@@ -197,8 +197,8 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
 
             if (State.EditedTimeline == null)
             {
-                timeline = (OutlookCalendarTimeline)m_TimelineFactory.Create("OutlookCalendar", "OutlookCalendar");
-                timeline.SourceTypeName = "OutlookCalendar";
+                timeline = (OutlookCalendarTimeline)m_TimelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName);
+                timeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
 
             }
             else
