@@ -104,7 +104,7 @@ public sealed class PluginHost : IDisposable
         timeline.TimelineKey = (string?)stored["TimelineKey"] ?? timeline.TimelineKey;
         timeline.DisplayName = (string?)stored["DisplayName"];
         foreach (var property in (JObject?)stored["Properties"] ?? new JObject())
-            timeline.Properties[property.Key] = property.Value!;
+            timeline.Properties[property.Key] = property.Value is JValue value ? value.Value! : property.Value!;
         return timeline;
     }
 

@@ -14,7 +14,7 @@ public class PluginLoadingTests
     {
         using var host = new PluginHost(TestData.NewFolder());
 
-        const string exchange = "ManicTime/ExchangeCalendar";
+        const string exchange = ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarLoaderPluginConstants.SourceTypeName;
         Assert.Contains(exchange, host.Sources.SourceTypes.Keys);
         Assert.IsType<ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarActivityFetcher>(host.Sources.ActivityFetchers[exchange]);
         Assert.IsType<ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarDayViewLoader>(host.Sources.DayViewLoaders[exchange]);
