@@ -124,16 +124,18 @@ public sealed class PluginHost : IDisposable
                 {
                     foreach (var pair in loaded)
                     {
-                        if (!results.ContainsKey(pair.Key))
-                            done.Signal();
+                        var first = !results.ContainsKey(pair.Key);
                         results[pair.Key] = (pair.Value, error);
+                        if (first)
+                            done.Signal();
                     }
                 }
             });
             if (!done.Wait(TimeSpan.FromMinutes(2)))
                 throw new TimeoutException("The day view did not load in time.");
         }
-        return results;
+        lock (results)
+            return new Dictionary<Timeline, (DayViewLoadResult, Exception)>(results);
     }
 
     // What each document retriever (in call order) and the status providers answer for an application window.

@@ -37,7 +37,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 client.DefaultRequestHeaders.Authorization = authenticationHeaderValue;
                 client.DefaultRequestHeaders.Add("Prefer", "outlook.timezone=\"Etc/GMT\"");
 
-                var url = $"https://graph.microsoft.com/v1.0/me/calendarView?startDateTime={from:yyyy-MM-ddTHH:mm:ss}&endDateTime={to:yyyy-MM-ddTHH:mm:ss}&$orderby=start/DateTime&$top=200";
+                var url = $"https://graph.microsoft.com/v1.0/me/calendarView?startDateTime={from.ToUniversalTime():yyyy-MM-ddTHH:mm:ss}&endDateTime={to.ToUniversalTime():yyyy-MM-ddTHH:mm:ss}&$orderby=start/DateTime&$top=200";
 
                 var response = await client.GetAsync(url).ConfigureAwait(false);
                 var result = await response.Content.ReadAsStringAsync().ConfigureAwait(false);

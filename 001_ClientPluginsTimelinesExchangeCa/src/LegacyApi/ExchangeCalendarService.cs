@@ -26,7 +26,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             var client = new ExchangeServicePortTypeClient(binding, endpointAddress);
             client.ClientCredentials.UserName.UserName = username;
             client.ClientCredentials.UserName.Password = password;
-            var view = new CalendarViewType { StartDate = from, EndDate = to };
+            var view = new CalendarViewType { StartDate = from.ToUniversalTime(), EndDate = to.ToUniversalTime() };
             view.MaxEntriesReturned = 0x7FFF;
             view.MaxEntriesReturnedSpecified = true;
             return GetCalendarItems(client, view);

@@ -32,7 +32,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             timeline.Color = GetUserSelectedColor();
             timeline.AccessToken = this.credentials.AccessToken;
             timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(this.credentials.ValidUntilUtc);
-            timeline.SerializedTokenCache = this.credentials.SerializedTokenCache?.Select(b => (int)b).ToArray();
+            timeline.SerializedTokenCache = this.credentials.SerializedTokenCache.Select(b => (int)b).ToArray();
             timeline.SerializedTokenCacheFormat = this.credentials.SerializedTokenCacheFormat;
 
             if (State.EditedTimeline == null)
