@@ -31,17 +31,6 @@ public class ExchangeCalendarTests
         .ToArray();
 
     [Fact]
-    public void AnOffice365TimelineListsTheDaysEventsFromGraph()
-    {
-        using var host = new PluginHost(TestData.NewFolder());
-
-        var activities = host.Fetch(host.LoadTimeline(Office365("graph-token")), Day, Day);
-
-        Assert.Equal(TheDaysEvents, Describe(activities));
-        Assert.All(activities, a => Assert.Equal(0x8060A8, a.Group.Color));
-    }
-
-    [Fact]
     public void ATimelineWithUserNameAndPasswordListsTheDaysEventsFromEws()
     {
         using var host = new PluginHost(TestData.NewFolder());
@@ -59,6 +48,7 @@ public class ExchangeCalendarTests
         var activities = host.Fetch(host.LoadTimeline(Office365("graph-token")), Day, Day.AddDays(1));
 
         Assert.Equal(new[] { "19 00:00-19 00:30 Late call active" }.Concat(TheDaysEvents), Describe(activities));
+        Assert.All(activities, a => Assert.Equal(0x8060A8, a.Group.Color));
     }
 
     [Fact]

@@ -83,7 +83,6 @@ public sealed class CloudStandIn : IDisposable
                 var body = new char[int.Parse(headers.GetValueOrDefault("Content-Length") ?? "0")];
                 reader.ReadBlock(body);
                 Write(ssl, Answer(new Request(host, method, target, headers, Encoding.UTF8.GetString(Encoding.Latin1.GetBytes(body)))));
-                if (headers.GetValueOrDefault("Connection")?.ToLowerInvariant() == "close") break;
             }
         }
         catch (Exception) { } // the client left or the handshake failed; Answer catches the services' own errors

@@ -1,5 +1,4 @@
 // Stands in for Exchange Web Services FindItem with a CalendarView: POST https://outlook.office365.com/EWS/Exchange.asmx.
-using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
 
@@ -31,22 +30,17 @@ static class Ews
                         new XElement(M + "FindItemResponseMessage", new XAttribute("ResponseClass", "Success"),
                             new XElement(M + "ResponseCode", "NoError"),
                             new XElement(M + "RootFolder",
-                                new XAttribute("TotalItemsInView", items.Count),
-                                new XAttribute("IncludesLastItemInRange", items.Count <= max),
                                 new XElement(T + "Items", items.Take(max).Select(Item))))))));
         return new Response(200, "text/xml; charset=utf-8", "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + envelope.ToString(SaveOptions.DisableFormatting));
     }
 
     // Elements in the order of the EWS schema: ItemId, Subject, Categories (Item), then Start, End, IsAllDayEvent, Location.
     static XElement Item(Event e) => new(T + "CalendarItem",
-        new XElement(T + "ItemId", new XAttribute("Id", e.Id), new XAttribute("ChangeKey", ChangeKey(e))),
+        new XElement(T + "ItemId", new XAttribute("Id", e.Id)),
         new XElement(T + "Subject", e.Subject),
         e.Categories is [_, ..] ? new XElement(T + "Categories", e.Categories.Select(c => new XElement(T + "String", c))) : null,
         new XElement(T + "Start", e.StartUtc.ToString("yyyy-MM-ddTHH:mm:ss'Z'")),
         new XElement(T + "End", e.EndUtc.ToString("yyyy-MM-ddTHH:mm:ss'Z'")),
         new XElement(T + "IsAllDayEvent", e.AllDay),
         e.Location is null ? null : new XElement(T + "Location", e.Location));
-
-    // Changes whenever the event does, as an EWS change key does.
-    static string ChangeKey(Event e) => Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes($"{e.Subject}|{e.Start}|{e.End}|{e.Location}")))[..16];
 }

@@ -26,7 +26,7 @@ static class Google
             });
         if (path is not ["calendars", var id, "events"]) return null;
 
-        var calendar = data.AllCalendars.FirstOrDefault(c => c.Id == id) ?? (id == "primary" ? data.AllCalendars.FirstOrDefault() : null);
+        var calendar = data.AllCalendars.FirstOrDefault(c => c.Id == id);
         if (calendar is null) return Error(404, "Not Found", "notFound", "NOT_FOUND");
         DateTime? from = r.Q("timeMin") is { } min ? Data.Utc(min) : null;
         DateTime? to = r.Q("timeMax") is { } max ? Data.Utc(max) : null;

@@ -8,7 +8,7 @@ static class Graph
         if (r.Host != "graph.microsoft.com" || r.Method != "GET"
             || !r.Path.Equals("/v1.0/me/calendarView", StringComparison.OrdinalIgnoreCase)) return null;
         if (!data.HasToken(r))
-            return Response.Json(401, new { error = new { code = "InvalidAuthenticationToken", message = r.Header("Authorization") is null ? "Access token is empty." : "Access token validation failure." } });
+            return Response.Json(401, new { error = new { code = "InvalidAuthenticationToken", message = "Access token validation failure." } });
 
         var top = int.TryParse(r.Q("$top"), out var t) ? t : 10;
         var value = Data.Overlapping(data.MailboxEvents, Data.Utc(r.Q("startDateTime")!), Data.Utc(r.Q("endDateTime")!)).Take(top).Select(e => new
@@ -20,5 +20,5 @@ static class Graph
     }
 
     // Times in UTC, as the client's Prefer: outlook.timezone="Etc/GMT" asks; all-day events from midnight to midnight.
-    static object Time(DateTime utc) => new { dateTime = utc.ToString("yyyy-MM-ddTHH:mm:ss.fffffff"), timeZone = "UTC" };
+    static object Time(DateTime utc) => new { dateTime = utc.ToString("yyyy-MM-ddTHH:mm:ss.fffffff") };
 }

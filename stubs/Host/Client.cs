@@ -17,7 +17,6 @@ namespace Finkit.ManicTime.Client.Views
 {
     public enum MessageButtons
     {
-        Ok,
         Cancel
     }
 
@@ -34,12 +33,15 @@ namespace Finkit.ManicTime.Client.Views
     public class TimelineEditorWizardState
     {
         public Timeline EditedTimeline { get; set; }
-        public List<Timeline> AddedTimelines { get; } = new();
-        public List<Timeline> UpdatedTimelines { get; } = new();
 
-        public void AddTimeline(Timeline timeline) => AddedTimelines.Add(timeline);
+        // The host stores the timelines the wizard adds or updates; the wizards don't run here.
+        public void AddTimeline(Timeline timeline)
+        {
+        }
 
-        public void UpdateTimeline(Timeline timeline) => UpdatedTimelines.Add(timeline);
+        public void UpdateTimeline(Timeline timeline)
+        {
+        }
     }
 
     public abstract class WizardModel<TState> : INotifyPropertyChanged
@@ -168,18 +170,12 @@ namespace Finkit.ManicTime.Common.Win32.COM
 
 namespace Finkit.ManicTime.Client.Timelines.Messaging
 {
-    // The host saves timelines in its store; here they are kept in memory, each save giving a new timestamp.
+    // The host saves timelines in its store; here a save only gives the timeline a new timestamp.
     public class TimelinesMessageClient
     {
-        public Dictionary<string, Timeline> SavedTimelines { get; } = new();
-
         public Task<Timeline> SaveTimeline(Timeline timeline)
         {
-            lock (SavedTimelines)
-            {
-                timeline.Timestamp = DateTime.UtcNow.Ticks;
-                SavedTimelines[timeline.TimelineKey] = timeline;
-            }
+            timeline.Timestamp = DateTime.UtcNow.Ticks;
             return Task.FromResult(timeline);
         }
     }

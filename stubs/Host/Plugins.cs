@@ -94,20 +94,13 @@ namespace Finkit.ManicTime.Plugins.Timelines
 
         public TimelineType(string pluginSpec, string typeName, Func<string> getLocalizedGenericDisplayName)
         {
-            PluginSpec = pluginSpec;
             TypeName = typeName;
             _getLocalizedGenericDisplayName = getLocalizedGenericDisplayName;
         }
 
-        public string PluginSpec { get; }
         public string TypeName { get; }
-        public bool AllowMultipleInstances { get; private set; }
 
-        public TimelineType WithAllowMultipleInstances(bool allow)
-        {
-            AllowMultipleInstances = allow;
-            return this;
-        }
+        public TimelineType WithAllowMultipleInstances(bool allow) => this;
 
         public string GetDefaultDisplayName() => _getLocalizedGenericDisplayName();
     }
@@ -121,13 +114,11 @@ namespace Finkit.ManicTime.Plugins.Timelines
         {
             TimelineType = timelineType;
             TypeName = typeName;
-            GenericTypeName = genericTypeName;
             _getDefaultDisplayName = getDefaultDisplayName;
         }
 
         public TimelineType TimelineType { get; }
         public string TypeName { get; }
-        public string GenericTypeName { get; }
         public string SourceTypeName { get; set; }
         public string SourceAddress { get; set; }
         public string TimelineKey { get; set; } = Guid.NewGuid().ToString();
@@ -200,21 +191,16 @@ namespace Finkit.ManicTime.Plugins
     public class SourceType
     {
         private readonly Func<string> _getLocalizedDisplayName;
-        private Func<string> _getDescription;
 
         public SourceType(string name, Func<string> getLocalizedDisplayName, int sortingPriority)
         {
             Name = name;
             _getLocalizedDisplayName = getLocalizedDisplayName;
-            SortingPriority = sortingPriority;
         }
 
         public string Name { get; }
-        public int SortingPriority { get; }
         public string HelpTopic { get; private set; }
-        public string Icon32Path { get; private set; }
         public string DisplayName => _getLocalizedDisplayName();
-        public string Description => _getDescription?.Invoke();
 
         public SourceType WithHelpTopic(string helpTopic)
         {
@@ -222,17 +208,9 @@ namespace Finkit.ManicTime.Plugins
             return this;
         }
 
-        public SourceType WithIcon32Path(string path)
-        {
-            Icon32Path = path;
-            return this;
-        }
+        public SourceType WithIcon32Path(string path) => this;
 
-        public SourceType WithGetDescription(Func<string> getDescription)
-        {
-            _getDescription = getDescription;
-            return this;
-        }
+        public SourceType WithGetDescription(Func<string> getDescription) => this;
     }
 
     public interface ISourceTypeRegistry
@@ -290,12 +268,8 @@ namespace Finkit.ManicTime.Client.Views.DayView
         public DayViewLoadResult(Activity[] activities, Finkit.ManicTime.Plugins.Folders.Folder[] folders, object timestamp = null)
         {
             Activities = activities;
-            Folders = folders;
-            Timestamp = timestamp;
         }
 
         public Activity[] Activities { get; }
-        public Finkit.ManicTime.Plugins.Folders.Folder[] Folders { get; }
-        public object Timestamp { get; }
     }
 }

@@ -24,7 +24,6 @@ namespace ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking
 
     public enum DocumentCacheOption
     {
-        Cache,
         DoNotCache
     }
 
@@ -56,8 +55,6 @@ namespace ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking
 
     public enum ApplicationStatusPriority
     {
-        Low,
-        Normal,
         High
     }
 

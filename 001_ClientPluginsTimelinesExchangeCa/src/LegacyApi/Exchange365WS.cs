@@ -190,9 +190,6 @@ namespace Exchange365WS
     {
         [XmlAttribute]
         public string Id { get; set; }
-
-        [XmlAttribute]
-        public string ChangeKey { get; set; }
     }
 
     [XmlType(Namespace = Ns.T)]
