@@ -20,7 +20,7 @@ static class Ews
         var view = XDocument.Parse(r.Body).Descendants(M + "FindItem").Elements(M + "CalendarView").FirstOrDefault();
         if (view is null) return new Response(400, "text/plain", "FindItem with a CalendarView expected");
         var max = (int?)view.Attribute("MaxEntriesReturned") ?? int.MaxValue;
-        var items = Data.Overlapping(data.MailboxEvents, Data.Utc((string)view.Attribute("StartDate")!), Data.Utc((string)view.Attribute("EndDate")!)).ToList();
+        var items = Data.Overlapping(data.MailboxEvents, Data.Utc((string)view.Attribute("StartDate")!), Data.Utc((string)view.Attribute("EndDate")!));
 
         var envelope = new XElement(S + "Envelope",
             new XAttribute(XNamespace.Xmlns + "s", S), new XAttribute(XNamespace.Xmlns + "m", M), new XAttribute(XNamespace.Xmlns + "t", T),
