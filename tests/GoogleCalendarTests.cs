@@ -20,14 +20,15 @@ public class GoogleCalendarTests
     }
 
     [Fact]
-    public void ATimelineListsTheTimedEventsWithinTheDayOfItsSelectedCalendars()
+    public void ATimelineListsTheTimedEventsOfTheDayOfItsSelectedCalendarsClippedToIt()
     {
         using var host = new PluginHost(TestData.NewFolder());
 
         var activities = host.Fetch(host.LoadTimeline(Timeline(host, "work", "google-token", "[\"work\"]")), Day, Day);
 
-        var standup = Assert.Single(activities);
-        Assert.Equal(new[] { "18 09:00-18 09:30 Standup (Room 1) active Daily" }, ExchangeCalendarTests.Describe(activities));
+        Assert.Equal(new[] { "18 23:30-19 00:00 Late call active", "18 09:00-18 09:30 Standup (Room 1) active Daily" },
+            ExchangeCalendarTests.Describe(activities));
+        var standup = activities[1];
         Assert.Equal(("Work", 0xAC725E, "work"), (standup.Group.DisplayName, standup.Group.Color, standup.Group.SourceId));
     }
 
@@ -41,9 +42,9 @@ public class GoogleCalendarTests
         var results = host.LoadDayView(new[] { both, refused }, new DateTime(2026, 12, 18), new DateTime(2026, 12, 19));
 
         Assert.Null(results[both].Error);
-        Assert.Equal(new[] { "Work: Standup (Room 1)", "Home: Dentist (Clinic)" },
+        Assert.Equal(new[] { "Work: Standup (Room 1)", "Work: Late call", "Home: Dentist (Clinic)" },
             results[both].Result.Activities.Select(a => $"{a.Group.DisplayName}: {a.DisplayName}"));
-        Assert.Equal(0x4986E7, results[both].Result.Activities[1].Group.Color);
+        Assert.Equal(0x4986E7, results[both].Result.Activities[2].Group.Color);
         Assert.Null(results[refused].Result);
         Assert.Contains("401", results[refused].Error.ToString());
     }

@@ -33,8 +33,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                     group.SourceId = calendarGroup.Id;
                     group.DisplayKey = group.DisplayName;
                     return calendarGroup.CalendarEvents.Where(calendarEvent => !calendarEvent.IsAllDay
-                            && DateTimeHelper.FromUnshiftedDateTime(calendarEvent.StartTime) > from.AsStartDate((TimeSpan)dayStartShift)
-                            && DateTimeHelper.FromUnshiftedDateTime(calendarEvent.EndTime) < to.AsStartDate((TimeSpan)dayStartShift))
+                            && DateTimeHelper.FromUnshiftedDateTime(calendarEvent.StartTime) < to
+                            && DateTimeHelper.FromUnshiftedDateTime(calendarEvent.EndTime) > from)
                     .Select(
                             calendarEvent =>
                             {

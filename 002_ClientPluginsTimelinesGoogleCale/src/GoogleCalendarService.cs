@@ -41,7 +41,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
             var userCredential = await GetCredentialsAsync(timelineKey, CancellationToken.None);
 
-            var service = new CalendarService(new BaseClientService.Initializer
+            using var service = new CalendarService(new BaseClientService.Initializer
             {
                 HttpClientInitializer = userCredential,
                 ApplicationName = Confidential.google_application_name
@@ -77,7 +77,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
             var userCredential = await GetCredentialsAsync(timelineKey, CancellationToken.None);
 
-            var service = new CalendarService(new BaseClientService.Initializer
+            using var service = new CalendarService(new BaseClientService.Initializer
             {
                 HttpClientInitializer = userCredential,
                 ApplicationName = Confidential.google_application_name
@@ -121,7 +121,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
             var userCredential = await GetCredentialsAsync(timelineKey, CancellationToken.None);
 
-            var service = new CalendarService(new BaseClientService.Initializer
+            using var service = new CalendarService(new BaseClientService.Initializer
             {
                 HttpClientInitializer = userCredential,
                 ApplicationName = Confidential.google_application_name

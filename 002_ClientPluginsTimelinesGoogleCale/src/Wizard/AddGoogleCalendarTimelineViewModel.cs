@@ -154,13 +154,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 IsRefreshing = false;
                 _cancellationTokenSource = null;
             }
-            try
+            if (_credentialsResult != null)
             {
-                await GetCalendars();
-            }
-            catch (Exception x)
-            {
-                Error = x;
+                try
+                {
+                    await GetCalendars();
+                }
+                catch (Exception x)
+                {
+                    Error = x;
+                }
             }
             OnPropertyChanged("PageBackCommand");
             ConnectionStatusVisible = false;
@@ -204,7 +207,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             timeline.UpdateInterval = TimeSpan.FromMinutes(1);
 
             // Save all calendar ids, which should be downloaded
-            var checkedItems = CalendarList.Where(a => a.IsChecked).ToArray();
+            var checkedItems = (CalendarList ?? Array.Empty<GoogleCalendarListItem>()).Where(a => a.IsChecked).ToArray();
             if (!checkedItems.Any())
             {
                 Error = new ArgumentException(Translation.Current["Pages.AddGoogleTimeline.NoCalendarSelected"]);
