@@ -67,13 +67,18 @@ public class CustomTitleTests
         Assert.Equal(document == null ? null : "F", answer?.DocumentType);
     }
 
-    [Fact]
-    public void AnEditedRulesFileIsReadAgain()
+    [Theory] // saved in place, or written to another file that is then renamed onto it
+    [InlineData(false)]
+    [InlineData(true)]
+    public void AnEditedRulesFileIsReadAgain(bool renamedOntoIt)
     {
         using var host = Start(Notepad);
         Assert.Equal("a.txt", Document(host, "notepad", "a.txt - Notepad")?.DocumentName);
 
-        File.WriteAllText(LocalRules(host.DataDir), "notepad\t^(.*)\\.txt - Notepad$");
+        var saved = LocalRules(host.DataDir) + (renamedOntoIt ? ".tmp" : "");
+        File.WriteAllText(saved, "notepad\t^(.*)\\.txt - Notepad$");
+        if (renamedOntoIt)
+            File.Move(saved, LocalRules(host.DataDir), true);
 
         string? name = null;
         for (var pid = 2; pid < 100 && name != "a"; pid++, Thread.Sleep(50))

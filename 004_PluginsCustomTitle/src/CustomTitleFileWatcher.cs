@@ -118,8 +118,9 @@ namespace Plugins.CustomTitle
                 // directory renamed into place, file present in it
                 newDirEqual && File.Exists(Path.Combine(e.FullPath, filename))
                 || 
-                // existing file renamed
-                string.Compare(e.OldFullPath, path, StringComparison.OrdinalIgnoreCase) == 0))
+                // existing file renamed, or another file renamed onto it
+                string.Compare(e.OldFullPath, path, StringComparison.OrdinalIgnoreCase) == 0
+                || string.Compare(e.FullPath, path, StringComparison.OrdinalIgnoreCase) == 0))
             {
                 OnChange();
             }
