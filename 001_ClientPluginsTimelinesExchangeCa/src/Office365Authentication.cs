@@ -56,6 +56,7 @@ public class Office365Authentication
 				return;
 			}
 			ApplicationLog.WriteError(ex);
+			throw;
 		}
 	}
 

@@ -29,7 +29,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             var view = new CalendarViewType { StartDate = from.ToUniversalTime(), EndDate = to.ToUniversalTime() };
             view.MaxEntriesReturned = 0x7FFF;
             view.MaxEntriesReturnedSpecified = true;
-            return GetCalendarItems(client, view);
+            try
+            {
+                var items = GetCalendarItems(client, view);
+                client.Close();
+                return items;
+            }
+            catch
+            {
+                client.Abort();
+                throw;
+            }
         }
 
         private static IEnumerable<CalendarItemType> GetCalendarItems(ExchangeServicePortTypeClient client, CalendarViewType view)
