@@ -27,7 +27,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 calendarGroup =>
                 {
                     var group =  createGroup();
-                    DayStartShift dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
                     group.DisplayName = calendarGroup.Title;
                     group.Color = calendarGroup.Color;
                     group.SourceId = calendarGroup.Id;
