@@ -1,6 +1,7 @@
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
@@ -24,7 +25,7 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
 
     public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, bool matchAdditionalData)
     {
-        Func<Finkit.ManicTime.Plugins.Groups.Group> group = () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(timeline);
+        Func<Group> group = () => _timelineEntityFactory.Create<Group>(timeline);
         Func<Activity> activity = () => _timelineEntityFactory.Create<Activity>(timeline);
         var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
         if (exchangeTimeline.AccessToken != null)

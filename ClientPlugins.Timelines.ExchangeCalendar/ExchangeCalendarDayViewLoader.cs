@@ -1,6 +1,8 @@
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Helpers;
@@ -34,12 +36,12 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
                     var timeline = (ExchangeCalendarTimeline)t;
                     if (timeline.AccessToken != null)
                         _credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
-                    var @group = new Func<Finkit.ManicTime.Plugins.Groups.Group>(() => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(t));
+                    var group = new Func<Group>(() => _timelineEntityFactory.Create<Group>(t));
                     var activity = new Func<Activity>(() => _timelineEntityFactory.Create<Activity>(t));
-                    var activities = ExchangeCalendarImporter.GetEvents(timeline, @group, activity, fromLocalTime, toLocalTime,
+                    var activities = ExchangeCalendarImporter.GetEvents(timeline, group, activity, fromLocalTime, toLocalTime,
                         _office365CalenderService, password => password, dayStartShift);
-                    var result2 = new DayViewLoadResult(activities, Array.Empty<Finkit.ManicTime.Plugins.Folders.Folder>(), null);
-                    onLoadComplete(new Dictionary<Timeline, DayViewLoadResult> { [t] = result2 }, null);
+                    var result = new DayViewLoadResult(activities, Array.Empty<Folder>(), null);
+                    onLoadComplete(new Dictionary<Timeline, DayViewLoadResult> { [t] = result }, null);
                 }
                 catch (Exception e)
                 {

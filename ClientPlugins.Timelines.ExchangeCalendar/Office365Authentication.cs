@@ -24,9 +24,9 @@ public class Office365Authentication
 	{
 		IPublicClientApplication publicClientApplication = PublicClientApplicationBuilder.Create("00000000-0000-0000-0000-000000000000").WithRedirectUri("http://localhost").Build();
 		publicClientApplication.UserTokenCache.SetAfterAccess(AfterAccessNotification);
-		string[] scopes = new string[1] { "https://outlook.office.com/Calendars.ReadBasic" };
+		string[] scopes = new[] { "https://outlook.office.com/Calendars.ReadBasic" };
 		AuthenticationResult authenticationResult = await publicClientApplication.AcquireTokenInteractive(scopes).ExecuteAsync();
-		credentials.SetGlobalCredentials(authenticationResult, serializedTokenCache, "MsalV3");
+		credentials.SetGlobalCredentials(authenticationResult, serializedTokenCache, MsalV3Format);
 	}
 
 	public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate)
@@ -43,9 +43,9 @@ public class Office365Authentication
 			publicClientApplication.UserTokenCache.SetBeforeAccess(BeforeAccessNotification);
 			IEnumerable<IAccount> accounts = await publicClientApplication.GetAccountsAsync().ConfigureAwait(continueOnCapturedContext: false);
 			publicClientApplication.UserTokenCache.SetAfterAccess(AfterAccessNotification);
-			string[] scopes = new string[1] { "https://outlook.office.com/Calendars.ReadBasic" };
+			string[] scopes = new[] { "https://outlook.office.com/Calendars.ReadBasic" };
 			AuthenticationResult authenticationResult = await publicClientApplication.AcquireTokenSilent(scopes, accounts.FirstOrDefault()).ExecuteAsync();
-			credentials.SetGlobalCredentials(authenticationResult, serializedTokenCache, "MsalV3");
+			credentials.SetGlobalCredentials(authenticationResult, serializedTokenCache, MsalV3Format);
 			publicClientApplication = null;
 		}
 		catch (Exception ex)
@@ -70,16 +70,16 @@ public class Office365Authentication
 		{
 			args.TokenCache.DeserializeMsalV3(serializedTokenCache, shouldClearExistingCache: true);
 		}
-		catch (Exception isException)
+		catch (Exception msalException)
 		{
-			ApplicationLog.WriteError(isException);
+			ApplicationLog.WriteError(msalException);
 			try
 			{
 				args.TokenCache.DeserializeAdalV3(serializedTokenCache);
 			}
-			catch (Exception isException2)
+			catch (Exception adalException)
 			{
-				ApplicationLog.WriteError(isException2);
+				ApplicationLog.WriteError(adalException);
 			}
 		}
 	}

@@ -48,7 +48,7 @@ public class Office365Credentials
 			ValidUntilUtc = DateTimeOffset.MinValue;
 		}
 		AccessToken = timeline.AccessToken;
-		SerializedTokenCache = timeline.SerializedTokenCache.Select((int value) => (byte)value).ToArray();
+		SerializedTokenCache = timeline.SerializedTokenCache.Select(value => (byte)value).ToArray();
 		SerializedTokenCacheFormat = timeline.SerializedTokenCacheFormat;
 	}
 }

@@ -131,19 +131,19 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
             var response = await request.ExecuteAsync();
 
-            var list = response.Items.Select(Util);
+            var list = response.Items.Select(ToCalendarListItem);
 
             return list.ToArray();
         }
 
 
-        private Color Util(int argb)
+        private Color ToMediaColor(int argb)
         {
             var col = System.Drawing.Color.FromArgb(argb);
             return Color.FromArgb(col.A, col.R, col.G, col.B);
         }
 
-        private GoogleCalendarListItem Util(CalendarListEntry a)
+        private GoogleCalendarListItem ToCalendarListItem(CalendarListEntry a)
         {
             return new GoogleCalendarListItem()
             {
@@ -151,7 +151,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 Summary = a.Summary,
                 Id = a.Id,
                 Description = a.Description,
-                BackgroundColor = new SolidColorBrush(Util(ColorHelper.ToArgb(a.BackgroundColor)))
+                BackgroundColor = new SolidColorBrush(ToMediaColor(ColorHelper.ToArgb(a.BackgroundColor)))
             };
         }
     }
