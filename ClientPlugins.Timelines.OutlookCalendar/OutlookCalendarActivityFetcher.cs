@@ -3,6 +3,7 @@ using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using System.Collections.Generic;
@@ -20,7 +21,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             this.timelineEntityFactory = timelineEntityFactory;
             this.globalAppSettings = globalAppSettings;
         }
-        public IEnumerable<Activity> Enumerate(Finkit.ManicTime.Plugins.Timelines.Timeline timeline, int startDate, int endDate, string? query, bool matchAdditionalData)
+        public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string? query, bool matchAdditionalData)
         {
             var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
 

@@ -4,6 +4,7 @@ using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
@@ -25,7 +26,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             this.globalAppSettings = globalAppSettings;
         }
 
-        public void BeginLoad(Dictionary<Finkit.ManicTime.Plugins.Timelines.Timeline, object?> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Finkit.ManicTime.Plugins.Timelines.Timeline, DayViewLoadResult?>, Exception?>? onLoadComplete)
+        public void BeginLoad(Dictionary<Timeline, object?> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult?>, Exception?>? onLoadComplete)
         {
             ThreadHelper.QueueUserWorkItem(() =>
             {

@@ -6,6 +6,8 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
@@ -13,16 +15,16 @@ using Finkit.ManicTime.Common.Win32.COM;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
-    public class OutlookGroups : List<Finkit.ManicTime.Plugins.Groups.Group>
+    public class OutlookGroups : List<Group>
     {
-        private Finkit.ManicTime.Plugins.Groups.Group defaultGroup;
+        private Group defaultGroup;
 
-        public Finkit.ManicTime.Plugins.Groups.Group DefaultGroup
+        public Group DefaultGroup
         {
             get { return defaultGroup; }
         }
 
-        public void SetDefaultGroup(Finkit.ManicTime.Plugins.Groups.Group defaultGroup)
+        public void SetDefaultGroup(Group defaultGroup)
         {
             if (Contains(this.defaultGroup))
             {
@@ -39,63 +41,63 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             switch (outlookColor)
             {
                 case 0:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(214, 0, 0);
+                    return ColorHelper.RgbValuesToColor(214, 0, 0);
                 case 1:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(244, 126, 22);
+                    return ColorHelper.RgbValuesToColor(244, 126, 22);
                 case 2:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(246, 196, 15);
+                    return ColorHelper.RgbValuesToColor(246, 196, 15);
                 case 3:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(15, 139, 103);
+                    return ColorHelper.RgbValuesToColor(15, 139, 103);
                 case 4:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(11, 128, 67);
+                    return ColorHelper.RgbValuesToColor(11, 128, 67);
                 case 5:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(50, 143, 187);
+                    return ColorHelper.RgbValuesToColor(50, 143, 187);
                 case 6:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(59, 66, 228);
+                    return ColorHelper.RgbValuesToColor(59, 66, 228);
                 case 7:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(143, 70, 216);
+                    return ColorHelper.RgbValuesToColor(143, 70, 216);
                 case 8:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(216, 64, 149);
+                    return ColorHelper.RgbValuesToColor(216, 64, 149);
                 case 9:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(214, 0, 64);
+                    return ColorHelper.RgbValuesToColor(214, 0, 64);
                 case 10:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(0, 121, 107);
+                    return ColorHelper.RgbValuesToColor(0, 121, 107);
                 case 11:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(0, 121, 14);
+                    return ColorHelper.RgbValuesToColor(0, 121, 14);
                 case 12:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(137, 109, 0);
+                    return ColorHelper.RgbValuesToColor(137, 109, 0);
                 case 13:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(40, 40, 40);
+                    return ColorHelper.RgbValuesToColor(40, 40, 40);
                 case 14:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(41, 41, 41);
+                    return ColorHelper.RgbValuesToColor(41, 41, 41);
                 case 15:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(42, 42, 42);
+                    return ColorHelper.RgbValuesToColor(42, 42, 42);
                 case 16:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(174, 174, 174);
+                    return ColorHelper.RgbValuesToColor(174, 174, 174);
                 case 17:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(0, 78, 66);
+                    return ColorHelper.RgbValuesToColor(0, 78, 66);
                 case 18:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(51, 178, 127);
+                    return ColorHelper.RgbValuesToColor(51, 178, 127);
                 case 19:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(76, 130, 0);
+                    return ColorHelper.RgbValuesToColor(76, 130, 0);
                 case 20:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(136, 14, 144);
+                    return ColorHelper.RgbValuesToColor(136, 14, 144);
                 case 21:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(223, 56, 91);
+                    return ColorHelper.RgbValuesToColor(223, 56, 91);
                 case 22:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(225, 110, 15);
+                    return ColorHelper.RgbValuesToColor(225, 110, 15);
                 case 23:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(243, 121, 49);
+                    return ColorHelper.RgbValuesToColor(243, 121, 49);
                 case 24:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(251, 193, 8);
+                    return ColorHelper.RgbValuesToColor(251, 193, 8);
                 case 25:
-                    return Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(15, 139, 107);
+                    return ColorHelper.RgbValuesToColor(15, 139, 107);
                 default:
                     throw new ArgumentOutOfRangeException("outlookColor");
             }
         }
 
-        public Finkit.ManicTime.Plugins.Groups.Group GetGroup(string categories)
+        public Group GetGroup(string categories)
         {
             if (DefaultGroup == null)
             {
@@ -119,7 +121,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
     public static class OutlookCalendarImporter
     {
-        public static Finkit.ManicTime.Plugins.Activities.Activity[] GetEvents(List<OutlookCalendar> outlookCalendars, bool useCategories, Func<Finkit.ManicTime.Plugins.Groups.Group> getNewGroup, Func<Finkit.ManicTime.Plugins.Activities.Activity> getNewActivity, DateTime from, DateTime to, TimeSpan dayStartShift)
+        public static Activity[] GetEvents(List<OutlookCalendar> outlookCalendars, bool useCategories, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, TimeSpan dayStartShift)
         {
             dynamic outlook = null;
             try
@@ -147,7 +149,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
 
                 dynamic session = outlook.GetNamespace("MAPI");
-                var events = new List<Finkit.ManicTime.Plugins.Activities.Activity>();
+                var events = new List<Activity>();
                 var groups = new OutlookGroups();
 
                 try
@@ -172,7 +174,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                 foreach (var c in outlookCalendars)
                 {
-                    dynamic calendarFolder = c.OutlookCalendarId == null ? session.GetDefaultFolder(9) : session.GetFolderFromID((string)c.OutlookCalendarId); // olFolderCalendar
+                    dynamic calendarFolder = c.OutlookCalendarId == null ? session.GetDefaultFolder(9) : session.GetFolderFromID(c.OutlookCalendarId); // olFolderCalendar
                     dynamic calendarItems = calendarFolder.Items;
                     var @group = getNewGroup();
                     {
@@ -187,7 +189,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                     dynamic restrictedItems = calendarItems.Restrict(filter);
                     dynamic activity = restrictedItems.GetFirst();
-                    var subjectGroups = new Dictionary<string, Finkit.ManicTime.Plugins.Groups.Group>();
+                    var subjectGroups = new Dictionary<string, Group>();
                     while (activity != null)
                     {
                         var start = (DateTime)activity.Start;

@@ -10,13 +10,13 @@ public class OutlookCalendarTimeline: Timeline
     public List<OutlookCalendar> OutlookCalendars
     {
         get => base.GetPropertyValueOrDefault<List<OutlookCalendar>>(key: "OutlookCalendars") ?? (OutlookCalendars = new List<OutlookCalendar>());
-        set => Properties["OutlookCalendars"] = (object) value;
+        set => Properties["OutlookCalendars"] = value;
     }
 
     public bool UseCategories
     {
         get => GetPropertyValueOrDefault<bool?>(key: "UseCategories") ?? (UseCategories = false);
-        set => Properties["UseCategories"] = (object) value;
+        set => Properties["UseCategories"] = value;
     }
 
     public OutlookCalendarTimeline(

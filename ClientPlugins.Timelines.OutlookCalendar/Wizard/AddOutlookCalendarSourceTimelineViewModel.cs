@@ -3,6 +3,8 @@ using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Localization;
 using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
@@ -177,7 +179,7 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
         return ColorHelper.RgbValuesToColor(255, 128, 0);
     }
 
-    private bool CreateTimelineFromCustomCreationGroup()
+    private bool CreateTimelineFromCheckedCalendars()
     {
         try
         {
@@ -212,8 +214,8 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
             timeline.OutlookCalendars = outlookCalendars;
             timeline.UseCategories = UseCategories;
 
-            Func<Finkit.ManicTime.Plugins.Groups.Group> createGroupFunc = () => m_TimelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(timeline);
-            Func<Finkit.ManicTime.Plugins.Activities.Activity> createActivityFunc = () => m_TimelineEntityFactory.Create<Finkit.ManicTime.Plugins.Activities.Activity>(timeline);
+            Func<Group> createGroupFunc = () => m_TimelineEntityFactory.Create<Group>(timeline);
+            Func<Activity> createActivityFunc = () => m_TimelineEntityFactory.Create<Activity>(timeline);
 
             var start = Clock.Now().Date;
             var stop = Clock.Now().AddDays(1).Date;
@@ -264,7 +266,7 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
             UpdateInterval = "300";
         }
 
-        if (CreateTimelineFromCustomCreationGroup())
+        if (CreateTimelineFromCheckedCalendars())
         {
             return true;
         }
