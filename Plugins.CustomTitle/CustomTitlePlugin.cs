@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
-using GlobalAppSettings = Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Plugins;
 using Microsoft.Extensions.DependencyInjection;
@@ -17,12 +16,11 @@ public class CustomTitlePlugin : IDisposable
     private readonly IDisposable _subscription;
 
     // constructor
-    public CustomTitlePlugin(Finkit.ManicTime.Shared.AppSettings.GlobalAppSettings appSettings,
+    public CustomTitlePlugin(GlobalAppSettings appSettings,
         JumpListRecentFileRetriever jumpListRecentFileRetriever, CustomTitleRetreiver customTitleRetreiver)
     {
         _jumpListRecentFileRetriever = jumpListRecentFileRetriever;
-        Finkit.ManicTime.Shared.AppSettings.IGlobalAppSettingsSnapshot appSettingsSnapshot =
-            appSettings.GetSnapshot();
+        IGlobalAppSettingsSnapshot appSettingsSnapshot = appSettings.GetSnapshot();
         UpdateOptions(appSettingsSnapshot);
         _customTitleRetreiver = customTitleRetreiver;
         _subscription = appSettings.SafeSubscribe(UpdateOptions);
@@ -31,8 +29,7 @@ public class CustomTitlePlugin : IDisposable
         HandleRulesFileUpgrades(_customTitleRetreiver.GetLocalRulesFilePath());
     }
 
-    private void
-        UpdateOptions(Finkit.ManicTime.Shared.AppSettings.IGlobalAppSettingsSnapshot appSettingsSnapshot)
+    private void UpdateOptions(IGlobalAppSettingsSnapshot appSettingsSnapshot)
     {
         bool? enableFileTitleHack = appSettingsSnapshot.Get<bool?>("general", "enable-file-title-hack");
         _jumpListRecentFileRetriever.SetIsEnabled(enableFileTitleHack ?? false);

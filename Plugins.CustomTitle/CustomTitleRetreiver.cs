@@ -86,7 +86,7 @@ namespace Plugins.CustomTitle
                     string groupName;
                     string fileName;
 
-                    foreach (var rule in Rules.Where(dd => string.Equals(application.ProcessName, dd.ProcessName, StringComparison.CurrentCultureIgnoreCase)))
+                    foreach (var rule in Rules.Where(entry => string.Equals(application.ProcessName, entry.ProcessName, StringComparison.CurrentCultureIgnoreCase)))
                     {
                         groupName = "";
                         fileName = "";
@@ -252,10 +252,10 @@ namespace Plugins.CustomTitle
                     }
                 });
                 return text.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
-                    .Where(str => !str.StartsWith("#") && str.IndexOfAny(new[] { (char)0x9 }) > 0)
-                    .Select(one =>
+                    .Where(line => !line.StartsWith("#") && line.IndexOf('\t') > 0)
+                    .Select(line =>
                     {
-                        var cols = one.Split((char)0x9);
+                        var cols = line.Split('\t');
                         return new RuleEntry
                         {
                             ProcessName = cols[0].Trim(),
