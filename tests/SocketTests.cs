@@ -12,7 +12,9 @@ public class SocketTests
     {
         var client = new WebSocket("ws://127.0.0.1:4646/");
         client.Connect();
-        Assert.True(client.Ping()); // the library drops a message that comes before its session is open: let it open
+        // the library drops a message that comes before its session is open; the pong comes a moment before it is
+        Assert.True(client.Ping());
+        Thread.Sleep(100);
         foreach (var message in messages)
             client.Send(message.Replace('\'', '"'));
         return client;
