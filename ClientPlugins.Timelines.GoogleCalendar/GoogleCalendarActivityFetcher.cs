@@ -35,8 +35,8 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
                              () => _timelineEntityFactory.Create<Group>(timeline),
                              () => _timelineEntityFactory.Create<Activity>(timeline),
                              ((GoogleCalendarTimeline)timeline).CalendarsToShow,
-                             day.AsStartDateTime((TimeSpan)dayStartShift),
-                             (day + 1).AsStartDateTime((TimeSpan)dayStartShift)).OrderByDescending(a=>a.EndTime)) yield return activity;
+                             day.AsStartDateTime(dayStartShift),
+                             (day + 1).AsStartDateTime(dayStartShift)).OrderByDescending(a=>a.EndTime)) yield return activity;
         }
     }
 }

@@ -44,7 +44,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                                 fromLocalTime, toLocalTime,
                                 globalAppSettings.GetSnapshot().GetDayStartShift()
                             );
-                            onLoadComplete?.Invoke(new[] { timeline }.ToDictionary(a => a, a => (DayViewLoadResult?)new DayViewLoadResult(events, Array.Empty<Folder>())), null);
+                            onLoadComplete?.Invoke(new[] { timeline }.ToDictionary(a => a, a => new DayViewLoadResult(events, Array.Empty<Folder>())), null);
                         }
                         catch (Exception ex)
                         {

@@ -220,7 +220,7 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
             var start = Clock.Now().Date;
             var stop = Clock.Now().AddDays(1).Date;
 
-            OutlookCalendarImporter.GetEvents(outlookCalendars, UseCategories, createGroupFunc, createActivityFunc, start, stop, (TimeSpan)m_GlobalAppSettings.GetSnapshot(null, false).GetDayStartShift());
+            OutlookCalendarImporter.GetEvents(outlookCalendars, UseCategories, createGroupFunc, createActivityFunc, start, stop, m_GlobalAppSettings.GetSnapshot(null, false).GetDayStartShift());
 
             timeline.SourceAddress = "";
 
